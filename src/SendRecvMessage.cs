@@ -739,6 +739,50 @@ public class SendP1Message : SendSocketMessage
   
 }
 
+/// <summary>
+/// 업데이트 시작 전문 (0xAF Start)
+/// </summary>
+public class SendAFStartMessage
+{
+    public string VanId { get; set; }
+    public byte CommSpeed { get; set; }
+}
+
+/// <summary>
+/// 업데이트 블록 전문 (0xAF)
+/// </summary>
+public class SendAFUpdateMessage
+{
+    public FirmwareUpdateType MType { get; set; }
+    public FirmwareUpdateSubType SType { get; set; }
+    public string Total { get; set; }
+    public string Index { get; set; }
+    public byte[] Data { get; set; }
+}
+
+public enum FirmwareUpdateType : byte
+{
+    Firmware = 0x01
+}
+
+public enum FirmwareUpdateSubType : byte
+{
+    None = 0x00
+}
+
+/// <summary>
+/// 제어 응답 (CMD 위치의 코드). 0xBC는 ENQ이자 UpdateComplete: 같은 값의 두 이름
+/// </summary>
+public enum ControlResponseType : byte
+{
+    EOT = 0x04,
+    ACK = 0x06,
+    NAK = 0x15,
+    ESC = 0x1B,
+    ENQ = 0xBC,
+    UpdateComplete = ENQ
+}
+
 public class SerialComm
 {
     private SerialPort serialPort;
