@@ -1101,6 +1101,7 @@ namespace AlraDex
 
                 this.Invoke(new Action(() => SetDataListView("P1 다운로드 시작(순차 블록 요청)")));
                 p1Session = null;
+                upDateEndFlag = false;     // 중단 플래그 초기화
                 int totalBlocks = 0;
 
                 // 2. 블록 순차 요청/수신 (ACK/재송신, EOT 처리)
