@@ -199,8 +199,7 @@ namespace AlraDex
 
         public void Close()
         {
-            stream?.Close();
-            tcpClient?.Close();
+            tcpClient?.Close(); // 스트림도 함께 닫힘
             stream = null;
             tcpClient = null;
         }

@@ -16,8 +16,8 @@ namespace System.IO.Ports
 {
     public class SerialPort
     {
-        public const string DevicePortName = "COM1";
-        public const string FirmwareFileName = "signpad_firmware.bin";
+        private const string DevicePortName = "COM1";
+        private const string FirmwareFileName = "signpad_firmware.bin";
 
         // The sign pad outlives the port objects: the program reopens the port mid-update.
         private static readonly SortedDictionary<int, byte[]> keptBlocks = new SortedDictionary<int, byte[]>();
@@ -107,10 +107,7 @@ namespace System.IO.Ports
 
         private static byte[] Answer(byte[] frame)
         {
-            byte lrc = 0;
-            for (int i = 1; i < frame.Length - 1; i++)
-                lrc ^= frame[i];
-            if (lrc != frame[frame.Length - 1] || frame[frame.Length - 2] != 0x03)
+            if (Lrc(frame) != frame[frame.Length - 1] || frame[frame.Length - 2] != 0x03)
                 return Frame(0x15, new byte[0]);
 
             int dataLength = frame.Length - 6;
@@ -161,9 +158,17 @@ namespace System.IO.Ports
             frame[3] = command;
             data.CopyTo(frame, 4);
             frame[frame.Length - 2] = 0x03;
-            for (int i = 1; i < frame.Length - 1; i++)
-                frame[frame.Length - 1] ^= frame[i];
+            frame[frame.Length - 1] = Lrc(frame);
             return frame;
+        }
+
+        // XOR of every byte after STX, up to the LRC slot.
+        private static byte Lrc(byte[] frame)
+        {
+            byte lrc = 0;
+            for (int i = 1; i < frame.Length - 1; i++)
+                lrc ^= frame[i];
+            return lrc;
         }
 
         // The answer comes on another thread once the request has had its time on the wire.

@@ -86,6 +86,12 @@ namespace AlraDex.Tests
             }
         }
 
+        static void StartManualUpdate(FormDriver ui, string path)
+        {
+            ui.OnUi(() => { ui.Control<RadioButton>("rb_tmsLocal").Checked = true; ui.Control<TextBox>("tb_firmwareDirectory").Text = path; });
+            ui.Click("btn_upgrade");
+        }
+
         [Fact]
         public void ManualUpdate_SendsTheWholeFileToTheSignPad()
         {
@@ -94,8 +100,7 @@ namespace AlraDex.Tests
             using (var ui = new FormDriver())
             {
                 ui.Connect();
-                ui.OnUi(() => { ui.Control<RadioButton>("rb_tmsLocal").Checked = true; ui.Control<TextBox>("tb_firmwareDirectory").Text = path; });
-                ui.Click("btn_upgrade");
+                StartManualUpdate(ui, path);
                 ui.AnswerBox("펌웨어 업데이트가 완료되었습니다.");
                 ui.WaitLog("포트 재설정 완료 (115200bps)");
                 ui.WaitLog("=== 펌웨어 업데이트 완료 ===");
@@ -137,15 +142,13 @@ namespace AlraDex.Tests
             using (var ui = new FormDriver())
             {
                 ui.Connect();
-                ui.OnUi(() => { ui.Control<RadioButton>("rb_tmsLocal").Checked = true; ui.Control<TextBox>("tb_firmwareDirectory").Text = path; });
-                ui.Click("btn_upgrade");
+                StartManualUpdate(ui, path);
                 ui.WaitLog("블록 전송 시작");
 
                 ui.Click("btn_upgrade");
                 ui.AnswerBox("업데이트가 이미 진행 중입니다.");
 
-                ui.Click("btn_upgrade_end");
-                ui.AnswerBox("진행 중인 작업을 중단하시겠습니까?", "Yes");
+                ui.StopWithYes();
                 ui.AnswerBox("업데이트가 중단되었습니다.");
                 ui.WaitLog("사용자에 의해 업데이트 중단됨");
                 ui.WaitLog("업데이트 종료 전문 송신 (EOT)");

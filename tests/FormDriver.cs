@@ -96,6 +96,13 @@ namespace AlraDex.Tests
             Assert.Contains(text, shown);
         }
 
+        /// <summary>업데이트 종료, answered Yes.</summary>
+        public void StopWithYes()
+        {
+            Click("btn_upgrade_end");
+            AnswerBox("진행 중인 작업을 중단하시겠습니까?", "Yes");
+        }
+
         public void Connect()
         {
             Click("btn_Connect");

@@ -106,8 +106,7 @@ namespace AlraDex.Tests
             {
                 StartTmsUpdate(ui);
                 ui.WaitLog("블록 수신: #0000001");
-                ui.Click("btn_upgrade_end");
-                ui.AnswerBox("진행 중인 작업을 중단하시겠습니까?", "Yes");
+                ui.StopWithYes();
                 ui.AnswerBox("TMS 다운로드가 중단되었습니다.");
                 ui.WaitLog("사용자에 의해 TMS 다운로드 중단됨");
                 ui.WaitLog("CTRL 수신: EOT");
