@@ -788,7 +788,7 @@ public class SerialComm
     private SerialPort serialPort;
     private HelperFunction helperFunction = new HelperFunction();
     /// <summary>
-    /// This holds received bytes across DataReceived events until a complete STX..ETX frame has
+    /// This holds received bytes across DataReceived events until a complete STX..LRC frame has
     /// arrived.
     /// </summary>
     private List<byte> buffer = new List<byte>(); // 데이터 수신 버퍼
@@ -926,25 +926,26 @@ public class SerialComm
             while (buffer.Count > 0 && buffer.Contains(0x02) && buffer.Contains(0x03))
             {
                 int stxIndex = buffer.IndexOf(0x02);
-                // Searching for ETX from the STX index means a 0x03 left over before the first STX
-                // is skipped and not taken as the frame end.
-                int etxIndex = buffer.IndexOf(0x03, stxIndex);
+                // LEN (the two bytes after STX, big-endian) counts CMD through ETX, so the ETX sits
+                // at stxIndex + 2 + LEN and the LRC right after it. A 0x03 inside LEN or the data is
+                // not the frame end.
+                int etxIndex = buffer.Count > stxIndex + 2 ? stxIndex + 2 + (buffer[stxIndex + 1] << 8 | buffer[stxIndex + 2]) : -1;
 
-                if (stxIndex >= 0 && etxIndex > stxIndex)
+                if (stxIndex >= 0 && etxIndex > stxIndex && buffer.Count > etxIndex + 1)
                 {
                     // STX ~ ETX 패턴 추출
                     byte[] validPacket = buffer.GetRange(stxIndex, etxIndex - stxIndex + 1).ToArray();
 
-                    // 처리된 패턴을 버퍼에서 제거
-                    buffer.RemoveRange(0, etxIndex + 1);
+                    // 처리된 패턴을 LRC까지 버퍼에서 제거
+                    buffer.RemoveRange(0, etxIndex + 2);
 
                     // 이벤트 호출
                     DataReceived?.Invoke(validPacket);
                 }
                 else
                 {
-                    // This is reached when the only ETX lies before the STX. The loop stops, and
-                    // those bytes stay in the buffer until a later frame's removal clears them.
+                    // This is reached while the frame has not fully arrived (up to its LRC). The
+                    // loop stops, and the bytes stay in the buffer for the next event.
                     break;
                 }
             }

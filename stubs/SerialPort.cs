@@ -25,6 +25,9 @@ namespace System.IO.Ports
         private readonly List<byte> requestBuffer = new List<byte>();
         private readonly List<byte> answerBuffer = new List<byte>();
 
+        // The sign pad's model name in its B9 answer; a test may give it another device's.
+        public static string ModelName { get; set; } = "SIGNPAD-S1";
+
         public string PortName { get; set; }
         public int BaudRate { get; set; } = 9600;
         public Parity Parity { get; set; }
@@ -142,7 +145,7 @@ namespace System.IO.Ports
         // UpgradeDate 8, EtcInfo 20; ASCII, space-padded.
         private static byte[] Identity()
         {
-            string[] fields = { "SP1", "SIGNPAD-S1", "01", "1.0.0", "KERNEL 4.9", "APP 1.0.0", "RF 2.1",
+            string[] fields = { "SP1", ModelName, "01", "1.0.0", "KERNEL 4.9", "APP 1.0.0", "RF 2.1",
                                 "SP1000000001", "1", "20260801", "20260901", "STAND-IN" };
             int[] widths = { 3, 10, 2, 15, 30, 30, 30, 30, 1, 8, 8, 20 };
             return Encoding.ASCII.GetBytes(string.Concat(fields.Select((f, i) => f.PadRight(widths[i]))));

@@ -97,15 +97,31 @@ namespace AlraDex.Tests
         {
             string path = MakeFile(5 * 1024 + 300);
             File.Delete("signpad_firmware.bin");
-            using (var ui = new FormDriver())
+            // This sign pad's B9 frame ends in LRC 0x02, the STX byte: the next answer, the
+            // start's ACK, must still be read as one frame.
+            SignPadModel("SignPad-P8");
+            try
             {
-                ui.Connect();
-                StartManualUpdate(ui, path);
-                ui.AnswerBox("펌웨어 업데이트가 완료되었습니다.");
-                ui.WaitLog("포트 재설정 완료 (115200bps)");
-                ui.WaitLog("=== 펌웨어 업데이트 완료 ===");
-                Assert.Equal(File.ReadAllBytes(path), File.ReadAllBytes("signpad_firmware.bin"));
+                using (var ui = new FormDriver())
+                {
+                    ui.Connect();
+                    StartManualUpdate(ui, path);
+                    ui.AnswerBox("펌웨어 업데이트가 완료되었습니다.");
+                    ui.WaitLog("포트 재설정 완료 (115200bps)");
+                    ui.WaitLog("=== 펌웨어 업데이트 완료 ===");
+                    Assert.DoesNotContain(ui.Log(), l => l.Contains("업데이트 시작 응답 타임아웃"));
+                    Assert.Equal(File.ReadAllBytes(path), File.ReadAllBytes("signpad_firmware.bin"));
+                }
             }
+            finally
+            {
+                SignPadModel("SIGNPAD-S1");
+            }
+        }
+
+        static void SignPadModel(string name)
+        {
+            typeof(Form1).Assembly.GetType("System.IO.Ports.SerialPort").GetProperty("ModelName").SetValue(null, name);
         }
 
         [Fact]
