@@ -357,6 +357,7 @@ namespace AlraDex
                 }
 
                 selectedFirmwarePath = tb_firmwareDirectory.Text;
+                isFirmwareUpdating = true;     // 작업 시작 전에 설정 (빠른 두 번 클릭에도 업데이트는 하나)
 
                 // 별도 스레드에서 업데이트 실행 (UI 블로킹 방지)
                 Task.Run(() =>
