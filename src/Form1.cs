@@ -336,7 +336,7 @@ namespace AlraDex
             // 펌웨어 수동 업데이트
             else
             {
-                if (tb_firmwareDirectory.Text.ToString().Equals(string.Empty))
+                if (tb_firmwareDirectory.Text.Equals(string.Empty))
                 {
                     MessageBox.Show("펌웨어 파일을 선택해주세요.", "알림", MessageBoxButtons.OK, MessageBoxIcon.Information);
                     return;

@@ -985,7 +985,7 @@ public class SerialComm
         message[0] = 0x02; // STX
         message[1] = lenHigh; // LEN High
         message[2] = lenLow;  // LEN Low
-        message[3] = (byte)commandID; // Command ID
+        message[3] = commandID; // Command ID
 
         // Data 복사
         if (data != null)
