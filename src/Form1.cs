@@ -946,13 +946,11 @@ namespace AlraDex
                 {
                     recvSocketMessage = new RecvP0Message();
                     tmsProc.RecvParsingSocketMessage(ref recvSocketMessage, data);
-                    RecvP0Message recvP0Msg = (RecvP0Message)recvSocketMessage;
                 }
                 else if (recvCommandId == "P1") // 데이터 전송
                 {
                     recvSocketMessage = new RecvP1Message();
                     tmsProc.RecvParsingSocketMessage(ref recvSocketMessage, data);
-                    RecvP1Message recvP1Msg = (RecvP1Message)recvSocketMessage;
                 }
             }));
         }

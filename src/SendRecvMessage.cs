@@ -156,7 +156,7 @@ public sealed class P1DownloadSession
         var s = new P1DownloadSession(total);
         // The duplicate and blockNo results are ignored, since the session is still empty at this
         // point.
-        int b; bool dup; s.AddBlock(first, out b, out dup);
+        s.AddBlock(first, out _, out _);
         return s;
     }
 
