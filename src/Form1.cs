@@ -1234,7 +1234,7 @@ namespace AlraDex
                     else
                     {
                         // 중복 확인 후 블록 추가
-                        if (!p1Session.AddBlock(recvP1, out int addedBlockNo, out bool wasNew))
+                        if (!p1Session.AddBlock(recvP1, out int addedBlockNo, out bool duplicate))
                         {
                             this.Invoke(new Action(() => SetDataListView($"중복 블록 수신: #{addedBlockNo} (무시)")));
                             // 중복이어도 계속 진행
