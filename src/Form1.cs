@@ -718,7 +718,7 @@ namespace AlraDex
                     {
                         MType = FirmwareUpdateType.Firmware,
                         SType = FirmwareUpdateSubType.None,
-                        Total = ((firmwareData.Length + 1023) / 1024).ToString(),
+                        Total = totalBlocks.ToString(),
                         Index = (blockNum + 1).ToString(),
                         Data = blockData
                     };
