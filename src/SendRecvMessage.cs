@@ -1096,9 +1096,9 @@ public class SerialComm
         byte[] indexBytes = Encoding.ASCII.GetBytes(indexStr);
 
         int dataLen = msg.Data?.Length ?? 0;
-        // Unlike SendMakeSerialMessage, LEN here also counts the LRC byte. For example, 100 data
-        // bytes give LEN 120 and a 124-byte message. That leaves one byte of the array unwritten,
-        // and it is still 0 when the LRC is calculated.
+        // LEN counts CMD through ETX, as in SendMakeSerialMessage: the terms below count the LRC
+        // in place of CMD, which gives the same number. For example, 100 data bytes give LEN 120
+        // and a 124-byte message.
         int lenField = 1 + 1 + 8 + 8 + dataLen + 1 + 1;  // MT(1)+ST(1)+Total(8)+Index(8)+Data+ETX(1)+LRC(1)
 
         byte lenHigh = (byte)((lenField >> 8) & 0xFF);
@@ -1123,8 +1123,6 @@ public class SerialComm
         }
 
         msg_total[wp++] = 0x03;                   // ETX
-        // wp ends one short of the array length, so the LRC is written into the second-to-last
-        // byte and the last byte stays 0.
         msg_total[wp] = helperFunction.CalculateLRC(msg_total);
         return msg_total;
     }
