@@ -16,7 +16,7 @@ namespace AlraDex
     {
         /// <summary>
         /// Describes a fixed-width field. Length is the character count the parser consumes.
-        /// Varialble marks fields flagged as variable, but the parser shown here always takes
+        /// Varialble marks fields flagged as variable, but RecvParingSerialMessage always takes
         /// exactly Length characters.
         /// </summary>
         private byte initialByte;
